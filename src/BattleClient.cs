@@ -57,7 +57,7 @@ namespace SpringClient
 				}
                 string diffString = UnitSync.GetCurrentList();
                 byte[] diffIn = new byte[diffString.Length + 3];
-				diffIn[0] = (byte)BATTLEPACK.PACK_BATTLELIST;
+				diffIn[0] = (byte)BATTLEPACK.PACK_SYNCLIST;
                 BitConverter.GetBytes((ushort)diffString.Length).CopyTo(diffIn, 1);
                 Encoding.ASCII.GetBytes(diffString, 0, diffString.Length, diffIn, 3);
                 cm.Send(diffIn);

@@ -311,7 +311,7 @@ namespace SpringClient{
 					}
 				}
 				
-				m_CMPreConnect.Send((byte)BATTLEPACK.PACK_CHANGEMAP);
+				m_CMPreConnect.Send((byte)BATTLEPACK.PACK_MAP);
 				m_CMPreConnect.Send(
 					Encoding.ASCII.GetBytes(
 					                        Global.battleRoom.SMapName.PadRight(CONSTANTS.MAXMAPNAME, '\0')
@@ -348,7 +348,7 @@ namespace SpringClient{
 					if(bmitemp.m_ConnID != bmi.m_ConnID){
 						ConnectionManager cm = (ConnectionManager)m_CMs[(int)en.Key];
 						lock(cm){
-							cm.Send((byte)BATTLEPACK.PACK_USERJOIN);
+							cm.Send((byte)BATTLEPACK.PACK_NEWUSER);
 				
 							cm.Send(BitConverter.GetBytes(bmi.m_ConnID));
 
@@ -370,7 +370,7 @@ namespace SpringClient{
 				}
 				
 				if(!bmi.m_bSpectator && Global.connMan != null && Global.connMan.Connected){
-					Global.connMan.Send((byte)ServerPackets.BATTLESPECTATORS);
+					Global.connMan.Send((byte)PACKETS.PACK_BATTLESIZEUPDATE);
 					Global.connMan.Send((byte)spectators);
 				}
 				
@@ -381,7 +381,7 @@ namespace SpringClient{
         
         private void SendBattleList(ConnectionManager cm, byte initialize){
         	
-        	cm.Send((byte)BATTLEPACK.PACK_ALLIANCETEAMLIST);
+        	cm.Send((byte)BATTLEPACK.PACK_LIST);
 			cm.Send((byte)initialize);
         	
 			cm.Send((byte)Global.battleRoom.m_BattleStateManager.AllyTeams.Length);
@@ -481,7 +481,7 @@ namespace SpringClient{
 					ConnectionManager cm = (ConnectionManager)en.Value;
 
 					lock(cm){
-						cm.Send((byte)BATTLEPACK.PACK_STARTSERVER);
+						cm.Send((byte)BATTLEPACK.PACK_START);
 					}
 				
 				
@@ -899,7 +899,7 @@ namespace SpringClient{
         
         private void SendUserDisconnect(int id){
 			IDictionaryEnumerator en = m_UserInfoByConnID.GetEnumerator();
-			byte currentusers = 0;
+			byte currentusers = 1;
 			while(en.MoveNext()){
 				BattleStateManager.BattleMemberInfo bmitemp = (BattleStateManager.BattleMemberInfo)en.Value;
 					
@@ -921,7 +921,7 @@ namespace SpringClient{
 			}
 				
 			if(Global.connMan != null && Global.connMan.Connected){
-				Global.connMan.Send((byte)ServerPackets.BATTLESPECTATORS);
+				Global.connMan.Send((byte)PACKETS.PACK_BATTLESIZEUPDATE);
 				Global.connMan.Send(currentusers);
 			}
         	
@@ -947,7 +947,7 @@ namespace SpringClient{
 			
 			
 				if(!bmi.m_bSpectator && Global.connMan != null && Global.connMan.Connected){
-					Global.connMan.Send((byte)ServerPackets.BATTLESPECTATORS);
+					Global.connMan.Send((byte)PACKETS.PACK_BATTLESIZEUPDATE);
 					Global.connMan.Send(currentusers);
 				}
         	
@@ -961,7 +961,7 @@ namespace SpringClient{
         	try{
 				ConnectionManager cm = (ConnectionManager)m_CMs[bmi.m_ConnID];
 			
-				cm.Send((byte)BATTLEPACK.PACK_BOOT);
+				cm.Send((byte)BATTLEPACK.PACK_BOOTED);
 			}catch(Exception e){
 				MessageBox.Show(e.ToString());
 			}
@@ -1000,13 +1000,13 @@ namespace SpringClient{
 				if((int)en.Key != 0){
 					ConnectionManager cm = (ConnectionManager)en.Value;
 					lock(cm){
-						cm.Send((byte)BATTLEPACK.PACK_CHANGEMAP);
+						cm.Send((byte)BATTLEPACK.PACK_MAP);
 						cm.Send(Encoding.ASCII.GetBytes(filename.PadRight(CONSTANTS.MAXMAPNAME, '\0')));
 					}
                 }
         	}
 			if(Global.connMan != null && Global.connMan.Connected){
-				Global.connMan.Send((byte)ServerPackets.CHANGEMAP);
+				Global.connMan.Send((byte)PACKETS.PACK_MAPUPDATE);
 				Global.connMan.Send(Encoding.ASCII.GetBytes(filename.PadRight(CONSTANTS.MAXMAPNAME, '\0')));
 			}
         }
@@ -1140,7 +1140,7 @@ namespace SpringClient{
 				m_CMs.Clear();
 				m_UserInfoByConnID.Clear();
 				m_ConnTimers.Clear();
-				Global.connMan.Send((byte)ServerPackets.CLOSEBATTLE);
+				Global.connMan.Send((byte)PACKETS.PACK_LEAVEBATTLE);
 			}
 		}
 	}

@@ -356,6 +356,7 @@ namespace SpringClient
     [STAThread]
     static void Main() 
     {
+      Configuration.GetConfiguration();
       Application.Run(new ClientMain());
     }
 

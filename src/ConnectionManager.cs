@@ -547,7 +547,7 @@ namespace SpringClient
 			try
 			{
 				int itemsize = 4 + CONSTANTS.MAXBATTLENAME + CONSTANTS.MAXCLAN + CONSTANTS.MAXNAME
-									+ 2 + 1 + 4 + CONSTANTS.MAXMAPNAME + 1 + 1;
+									+ 2 + 1 + 4 + CONSTANTS.MAXMAPNAME + 1 + 1 + 1;
 
 				int numitems = buffer.Length / itemsize;
 				int buffIndex = 0;

@@ -29,7 +29,7 @@ namespace SpringClient
 				lock(m_CM)
 				{
 
-					m_CM.Send((byte)PACKETS.ALIVE);
+					m_CM.Send((byte)BATTLEPACK.PACK_KEEPALIVE);
 					if(m_CM.Connected == false)
 					{
 						m_Server.UserDisconnected(m_ID);

@@ -79,6 +79,9 @@ namespace SpringClient
 		PACK_SYNCLIST,
 		PACK_SYNCED,
 		PACK_CHANGEGAMEGOALTYPE,
+		// The join handshake's answer is a single byte: '!' accepts, anything else refuses.
+		PACK_ACCEPT = '!',
+		PACK_DENY,
 	}
 
 	/// <summary>

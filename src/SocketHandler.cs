@@ -118,16 +118,18 @@ namespace SpringClient
 
 		/// <summary>
 		/// A receive may return fewer bytes than asked, so it is reissued for the remainder until
-		/// the whole buffer is filled. Only then is the caller's delegate invoked.
+		/// the whole buffer is filled. Only then is the caller's delegate invoked. A receive of
+		/// nothing means the other side closed the connection, and ends the read.
 		/// </summary>
 		private void ReadCallback(IAsyncResult iar)
 		{			
 			try
 			{
 				StateReadObject state = (StateReadObject)iar.AsyncState;
-				// EndReceive returns 0 when the peer closes. toRead then stays positive and
-				// another receive is issued for the same remainder.
+				// EndReceive returns 0 when the peer closes: the read ends there, with no callback.
 				int read = state.s.EndReceive(iar);
+				if (read == 0 && state.toRead > 0)
+					return;
 
 				state.offset += read;
 				state.toRead -= read;			
@@ -152,7 +154,7 @@ namespace SpringClient
 		}
 
 		/// <summary>
-		/// Same loop as ReadCallback, but it hands back the id captured when the read began.
+		/// Same as ReadCallback, but it hands back the id captured when the read began.
 		/// </summary>
 		private void ReadIDCallback(IAsyncResult iar)
 		{			
@@ -160,6 +162,8 @@ namespace SpringClient
 			{
 				StateReadObject state = (StateReadObject)iar.AsyncState;
 				int read = state.s.EndReceive(iar);
+				if (read == 0 && state.toRead > 0)
+					return;
 
 				state.offset += read;
 				state.toRead -= read;			
