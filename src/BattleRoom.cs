@@ -31,6 +31,7 @@ namespace SpringClient
 		private string m_Mod;
 		private string m_MapFile = "";
 		private bool m_Running;
+		private bool m_Showing;
 
 		public string SMapName = "";
 
@@ -162,11 +163,13 @@ namespace SpringClient
 
 		private void ShowSettings()
 		{
+			m_Showing = true;
 			numericMetal.Value = m_BattleStateManager.metal;
 			numericEnergy.Value = m_BattleStateManager.energy;
 			numericMaxUnits.Value = m_BattleStateManager.maxUnits;
 			comboStartPos.SelectedIndex = m_BattleStateManager.startPosType;
 			comboGameGoal.SelectedIndex = m_BattleStateManager.gameGoalType;
+			m_Showing = false;
 		}
 
 		public void ChangeResources(bool local, int metal, int energy)
@@ -221,25 +224,25 @@ namespace SpringClient
 
 		private void numericResources_ValueChanged(object sender, System.EventArgs e)
 		{
-			if(m_Host)
+			if(m_Host && !m_Showing)
 				ChangeResources(true, (int)numericMetal.Value, (int)numericEnergy.Value);
 		}
 
 		private void numericMaxUnits_ValueChanged(object sender, System.EventArgs e)
 		{
-			if(m_Host)
+			if(m_Host && !m_Showing)
 				ChangeMaxUnits(true, (int)numericMaxUnits.Value);
 		}
 
 		private void comboStartPos_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			if(m_Host)
+			if(m_Host && !m_Showing)
 				ChangeStartPosType(true, comboStartPos.SelectedIndex);
 		}
 
 		private void comboGameGoal_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			if(m_Host)
+			if(m_Host && !m_Showing)
 				ChangeGoalType(true, comboGameGoal.SelectedIndex);
 		}
 

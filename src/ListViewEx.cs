@@ -38,8 +38,7 @@ namespace ClientControls
 
 			c.Click += new EventHandler(EmbeddedControl_Click);
 			this.Controls.Add(c);
-			c.BringToFront();
-			PlaceControls();
+			PlaceLater();
 		}
 
 		public void RemoveEmbeddedControl(Control c)
@@ -72,8 +71,18 @@ namespace ClientControls
 				else if(ec.m_Row > row)
 					ec.m_Row--;
 			}
+			PlaceLater();
+		}
+
+		/// <summary>
+		/// Places the controls once the list has handled what is pending, such as a row that goes.
+		/// </summary>
+		private void PlaceLater()
+		{
 			if(IsHandleCreated)
 				BeginInvoke(new MethodInvoker(PlaceControls));
+			else
+				PlaceControls();
 		}
 
 		private void PlaceControls()
@@ -94,6 +103,9 @@ namespace ClientControls
 					r.Width = Math.Min(r.Width, r.Height);
 				ec.m_Control.Bounds = r;
 				ec.m_Control.Visible = true;
+				// Under Mono the list's own item area stands before the added controls: the back
+				// of the order is the top of the window.
+				ec.m_Control.SendToBack();
 			}
 		}
 
