@@ -193,6 +193,8 @@ namespace SpringClient{
     			
     		}catch(SocketException){
     			return;
+    		}catch(ObjectDisposedException){
+    			return; // the room closed its listener
     		}catch(Exception e){
     			MessageBox.Show(e.ToString(),"Exception in BattleServer::WaitForConnections");
     		}
