@@ -118,8 +118,15 @@ namespace SpringClient
 		private void BattleRoom_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			Shutdown();
-			if(m_Host)
-				m_Parent.SendDestroyBattleMessageCallback(m_BattleID);
+			try
+			{
+				if(m_Host)
+					m_Parent.SendDestroyBattleMessageCallback(m_BattleID);
+			}
+			catch(System.Net.Sockets.SocketException)
+			{
+				// The lobby connection is gone; the keep-alive tells the user.
+			}
 			if(Global.battleRoom == this)
 				Global.battleRoom = null;
 		}

@@ -198,7 +198,7 @@ namespace SpringClient
 			try
 			{
 				UInt32 battleid = ByteConverter.ToUInt32(buffer, 0);
-				string mapname = Encoding.ASCII.GetString(buffer, 4, CONSTANTS.MAXMAPNAME);
+				string mapname = Encoding.ASCII.GetString(buffer, 4, CONSTANTS.MAXMAPNAME).TrimEnd("\0".ToCharArray());
 					
 				PrimaryForm.MapUpdate(battleid, mapname);
 			
