@@ -1033,10 +1033,10 @@ namespace SpringClient
 
 						if(m_Debug)
 							m_DebugWriter.WriteLine("Actually changing ally state");
-						// Bit 1 of State means that team is already allied to the local team, so a
-						// click removes the alliance. Otherwise a click offers one.
+						// Bit 1 of State is AlliedTo: the local team is already allied to that team, so a
+						// click removes the alliance. Otherwise a click offers one. Bit 2 is AlliedFrom.
 						if(((int)state.State & 1) != 0)
-						{	// is allied to us, send negative message
+						{	// we are allied to them, send negative message
 							Global.battleRoom.SendRemoveAllyMessage(selfTeam.m_AllyTeamID, mateTeam.m_AllyTeamID);
 						}
 						else
