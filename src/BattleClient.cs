@@ -728,9 +728,9 @@ namespace SpringClient
             }
             catch (Exception er)
             {
-                MessageBox.Show(er.ToString());
                 System.Windows.Forms.Timer t = (System.Windows.Forms.Timer)sender;
                 t.Stop();
+                MessageBox.Show(er.ToString());
                 Global.battleRoom.Close();
             }
         }

@@ -206,6 +206,30 @@ public class JoinerRoomTests
 			Assert.Contains((byte)BATTLEPACK.PACK_LEAVE, host.ReadAll());
 		}
 	}
+
+	[Fact]
+	public void AJoinerWhoseHostIsGoneStopsItsKeepAliveBeforeItSaysSo()
+	{
+		using (UI ui = new UI())
+		using (Peer lobby = new Peer())
+		using (Peer host = new Peer())
+		{
+			ClientMain form = lobby.LogIn(ui);
+			ui.Answer<BattleLoginPrompt>(p => { });
+			Thread accept = new Thread(() => { host.Accept(); host.Take(65); host.Socket.Send(Wire.Join('!', 1, 0)); });
+			accept.Start();
+			BattleListTests.Join(form, host.Port);
+			accept.Join();
+			System.Windows.Forms.Timer keepAlive = (System.Windows.Forms.Timer)UI.Get(UI.Get(Global.battleRoom, "m_Client"), "m_Timer");
+			bool stopped = true;
+			ui.Seen = () => stopped &= !keepAlive.Enabled;
+			host.ReadAll();
+			host.Socket.Close();
+			Assert.True(UI.Pump(() => Global.battleRoom == null, 15000));
+			Assert.NotEmpty(ui.Messages);
+			Assert.True(stopped);
+		}
+	}
 }
 
 public class BattleStateTests

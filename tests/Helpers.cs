@@ -17,6 +17,8 @@ using SpringClient;
 class UI : IDisposable
 {
 	public List<string> Messages = new List<string>();
+	/// <summary>Runs while a message box is still open.</summary>
+	public Action Seen;
 	readonly Dictionary<string, Action<Form>> m_Answers = new Dictionary<string, Action<Form>>();
 	readonly System.Windows.Forms.Timer m_Timer = new System.Windows.Forms.Timer();
 	public readonly string Folder = Path.Combine(Path.GetTempPath(), "springtest-" + Guid.NewGuid().ToString("N"));
@@ -40,6 +42,7 @@ class UI : IDisposable
 				if (f.GetType().Name == "MessageBoxForm")
 				{
 					Messages.Add((string)Get(f, "msgbox_text"));
+					if (Seen != null) Seen();
 					f.Close();
 				}
 				else if (m_Answers.ContainsKey(f.GetType().Name) && f.Modal)
