@@ -25,13 +25,11 @@ namespace SpringClient
 		}
 
 		private TabControl m_Tabs;
-		private ListView m_ChatroomList;
 		private Hashtable m_Rooms = new Hashtable();
 
 		public ChatroomManager(TabControl tabs, ListView chatroomList)
 		{
 			m_Tabs = tabs;
-			m_ChatroomList = chatroomList;
 		}
 
 		public void RequestEnterChatroom(ListViewItem item)
