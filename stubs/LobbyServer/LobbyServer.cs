@@ -1,6 +1,7 @@
 // Stand-in for the lobby server (the game's own server is not here). It listens on loopback on the
-// port it is given (default 4897) and speaks shared/PROTOCOL.md: log in with the users of a plain
-// file ("name password" a line), chat rooms, and the list of battles that the hosts report.
+// port it is given (default 4897) and speaks the client's PACKETS enum (src/NetworkDefines.cs) as
+// src/ConnectionManager.cs reads and writes it: log in with the users of a plain file ("name
+// password" a line), chat rooms, and the list of battles that the hosts report.
 // Usage: LobbyServer.exe [port] [users file, default stubs/users.txt]
 using System;
 using System.Collections.Generic;
