@@ -51,7 +51,7 @@ namespace SpringClient
 			    byte z = 0;
 				while(!UnitSync.UnitsProcessed())
 				{
-						if (z > 5)
+						if (z++ > 5)
 							MessageBox.Show("Waiting on UnitSync initializer");
 						System.Threading.Thread.Sleep(TimeSpan.FromSeconds(1));
 				}
@@ -72,6 +72,7 @@ namespace SpringClient
 			catch (Exception e)
 			{
 				MessageBox.Show(e.ToString());
+				return false;
 			}
 			return true;
 		}
@@ -94,6 +95,8 @@ namespace SpringClient
                     m_ConnectionManager.Disconnect();
                 }
 			}
+            if (m_Timer != null)
+                m_Timer.Stop();
 
             UnitSync.Free();
 		}
@@ -504,8 +507,12 @@ namespace SpringClient
                             for (int a = battle.AllyTeams[temp[0]].m_Members.Count; a < temp[1]; a++)
                                 battle.AllyTeams[temp[0]].m_Members.Insert(a, null);
                     
+                    // A team listed after a higher one of its ally team takes its placeholder
                     if (temp[0] != 255)
-                        battle.AllyTeams[temp[0]].m_Members.Insert(temp[1], battle.Teams[teamindex]);                        
+                        if (temp[1] < battle.AllyTeams[temp[0]].m_Members.Count)
+                            battle.AllyTeams[temp[0]].m_Members[temp[1]] = battle.Teams[teamindex];
+                        else
+                            battle.AllyTeams[temp[0]].m_Members.Insert(temp[1], battle.Teams[teamindex]);
 
                     battle.Teams[teamindex].m_InternalID = temp[1];
                     battle.Teams[teamindex].m_AllyTeamID = temp[0];
@@ -530,11 +537,10 @@ namespace SpringClient
                     if (h1 != 0)
                         host = true;
 
-                    if (startSpotType != 0)
-                        if (name == UserInfo.Name)
-                            m_Self = Global.battleRoom.AddMember(host, connid, true, color, allyteam, name, clan, handicap);
-                        else
-                            m_Self = Global.battleRoom.AddMember(host, connid, false, color, allyteam, name, clan, handicap);
+                    if (name == UserInfo.Name)
+                        m_Self = Global.battleRoom.AddMember(host, connid, true, color, allyteam, name, clan, handicap);
+                    else
+                        Global.battleRoom.AddMember(host, connid, false, color, allyteam, name, clan, handicap);
                 }
 
                 m_ConnectionManager.socketHandler.Read(1, ConnListener, Global.PrimaryForm);

@@ -188,6 +188,7 @@ namespace SpringClient
 
 		public void JoinBattle(ListViewItem lvi)
 		{
+			ConnectionManager connMgr = new ConnectionManager();
 			try 
 			{
 				//Check if currentyly in battle
@@ -253,7 +254,6 @@ namespace SpringClient
 				}
 				
 				//Join a battle
-				ConnectionManager connMgr = new ConnectionManager();
 				connMgr.Connect(bhi.interfaceaddress,bhi.port);
 				StringBuilder sb= new StringBuilder(UserInfo.Name,CONSTANTS.MAXNAME);
 				StringBuilder passwd= new StringBuilder(BattlePass.Password,CONSTANTS.MAXPASSWD);
@@ -331,6 +331,7 @@ namespace SpringClient
 			}
 			catch(Exception e)
 			{
+				connMgr.Disconnect();
 				MessageBox.Show(e.ToString());
 			}
 		}

@@ -111,7 +111,8 @@ namespace SpringClient
 			}
 			else
 			{
-				m_Client.Start(m_CM);
+				if(!m_Client.Start(m_CM))
+					Close();
 			}
 		}
 

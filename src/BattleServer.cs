@@ -18,7 +18,7 @@ namespace SpringClient{
 		
 		private const int MAXCONNECTIONS = 32;
 		private int m_LastID = 0;
-		private Queue m_CMPreConnects = new Queue();
+		private Hashtable m_Unsynced = new Hashtable(); // connection IDs whose sync list has not come
 		private Socket m_Listener;
 		
 		private byte m_MaxPlayers = 0;
@@ -58,14 +58,22 @@ namespace SpringClient{
 				   = (BattleStateManager.BattleMemberInfo)m_UserInfoByConnID[id];
 				
 				UnitSync.RemoveClient(id);
+				// A member who leaves before its sync list came is no longer waited for
+				if(m_Unsynced.Contains(id)){
+					m_Unsynced.Remove(id);
+					m_UnsyncedCount--;
+				}
 				Global.battleRoom.m_BattleStateManager.SetUnsyncAll();
 				Global.battleRoom.m_BattleStateManager.SetSync(0);
 				
 				//Remove the player information
 				Global.battleRoom.m_BattleStateManager.RemoveMember(id);
 				
+				ConnectionManager cm = (ConnectionManager)m_CMs[id];
 				m_CMs.Remove(id);
 				m_UserInfoByConnID.Remove(id);
+				if(m_ConnTimers.Contains(id))
+					((ConnectionTimer)m_ConnTimers[id]).Stop();
 				m_ConnTimers.Remove(id);
 				
 				
@@ -77,6 +85,11 @@ namespace SpringClient{
 				
 				SendSyncLists();
 				
+				// The member is gone, so its connection closes and its reads end
+				try{
+					cm.Disconnect();
+				}catch(SocketException){
+				}
 			}catch(Exception e){
 				MessageBox.Show(e.ToString());
 			}
@@ -138,6 +151,7 @@ namespace SpringClient{
 				Global.battleRoom.m_BattleStateManager.SetSync(0);
 
                 m_UnsyncedCount = 0;
+                m_Unsynced.Clear();
                 m_MaxPlayers = maxplayers;
                 
                 m_Listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -186,12 +200,17 @@ namespace SpringClient{
     								   + CONSTANTS.MAXNAME
     								   + sizeof(byte);
     			
-    			m_CMPreConnects.Enqueue(tempcm);
-    			tempcm.socketHandler.Read(PRECONNECTSIZE, HandleConnection, Global.PrimaryForm);
+    			tempcm.socketHandler.Read(PRECONNECTSIZE, delegate(byte[] data){
+    				HandleConnection(data, tempcm);
+    			}, Global.PrimaryForm);
     			
     			tempsock.BeginAccept(new AsyncCallback(AcceptConnection), tempsock);
     			
     		}catch(SocketException){
+    			try{
+    				((Socket)iar.AsyncState).BeginAccept(new AsyncCallback(AcceptConnection), iar.AsyncState);
+    			}catch(ObjectDisposedException){
+    			}
     			return;
     		}catch(ObjectDisposedException){
     			return; // the room closed its listener
@@ -209,7 +228,7 @@ namespace SpringClient{
         }
         
         
-        public void HandleConnection(byte[] buffer){
+        public void HandleConnection(byte[] buffer, ConnectionManager m_CMPreConnect){
         	try{
 				BitConverter.ToInt32(buffer, 0);
 				string password = Encoding.ASCII.GetString(buffer, sizeof(int), CONSTANTS.MAXPASSWD).TrimEnd("\0".ToCharArray());
@@ -217,8 +236,6 @@ namespace SpringClient{
 				string name = Encoding.ASCII.GetString(buffer, sizeof(int) + CONSTANTS.MAXPASSWD + CONSTANTS.MAXCLAN, CONSTANTS.MAXNAME).TrimEnd("\0".ToCharArray());
 				
 				byte spectator = buffer[buffer.Length-1];
-
-				ConnectionManager m_CMPreConnect = (ConnectionManager)m_CMPreConnects.Dequeue();
 
 				IDictionaryEnumerator en = m_UserInfoByConnID.GetEnumerator();
 				int currUsers = 1;
@@ -279,6 +296,7 @@ namespace SpringClient{
 
 				Global.battleRoom.m_BattleStateManager.SetUnsyncAll();
 				m_UnsyncedCount += 1;
+				m_Unsynced[m_LastID] = true;
 				
 				m_bmi.m_ConnID = m_LastID;
 
@@ -675,6 +693,7 @@ namespace SpringClient{
 				}
 				
 				m_UnsyncedCount--;
+				m_Unsynced.Remove(id);
         		
 				if(m_UnsyncedCount==0){
 					Global.battleRoom.m_BattleStateManager.SetSync(0);
@@ -1141,8 +1160,15 @@ namespace SpringClient{
 			}finally{
 				m_CMs.Clear();
 				m_UserInfoByConnID.Clear();
+				foreach(ConnectionTimer ct in m_ConnTimers.Values)
+					ct.Stop();
 				m_ConnTimers.Clear();
-				Global.connMan.Send((byte)PACKETS.PACK_LEAVEBATTLE);
+				if(Global.connMan != null && Global.connMan.Connected){
+					try{
+						Global.connMan.Send((byte)PACKETS.PACK_LEAVEBATTLE);
+					}catch(SocketException){
+					}
+				}
 			}
 		}
 	}

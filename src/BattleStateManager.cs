@@ -51,8 +51,8 @@ namespace SpringClient
 			/// </summary>
 			public byte m_TeamID;				// The ID of this team
 			/// <summary>
-			/// 255 (TeamColor.NONE) means the team is in no ally team. The constructor starts it at
-			/// 0 and Clear resets it to 255.
+			/// 255 (TeamColor.NONE) means the team is in no ally team. The constructor and Clear
+			/// start it at 255.
 			/// </summary>
 			public byte m_AllyTeamID;			// The ID of the ally team which this team is part of
 			/// <summary>
@@ -186,7 +186,7 @@ namespace SpringClient
 				m_Teams[i] = new TeamInfo();
 				m_AllyTeams[i] = new AllyTeamInfo();
 				m_Teams[i].m_TeamID = i;
-				m_Teams[i].m_AllyTeamID = 0;
+				m_Teams[i].m_AllyTeamID = (byte)TeamColor.NONE;
 				m_AllyTeams[i].m_AllyTeamID = i;
 
 				m_Teams[i].m_Members = new System.Collections.ArrayList();
@@ -286,7 +286,7 @@ namespace SpringClient
 				// Members above the new leader's old position shift down one to fill the gap.
 				// Example: if the member at 2 becomes leader, members at 0 and 1 move to 1 and 2,
 				// and the member at 3 stays at 3.
-				if(!ReferenceEquals(bmi, membi))
+				if(membi != null && !ReferenceEquals(bmi, membi))
 				{
 					// The old leader loses the ally team selector. If that is the local user, the
 					// options menu is disabled too.
@@ -301,8 +301,10 @@ namespace SpringClient
 						membi.m_InternalID++;
 				}
 			}
-			// Set the ID to zero
+			// Set the ID to zero, and move the member to the head of the list to match
 			bmi.m_InternalID = 0;
+			ti.m_Members.Remove(bmi);
+			ti.m_Members.Insert(0, bmi);
 
 			// If it is the local user, enable the cb and options
 			if(Equals(bmi, m_Self))
@@ -656,7 +658,11 @@ namespace SpringClient
 				}
 
 				memberinfo.m_InternalID = internalid;
-				m_Teams[(byte)memberinfo.m_TeamID].m_Members.Add(memberinfo);
+				// A member listed after a higher one of its team takes its placeholder
+				if(internalid < m_Teams[(byte)memberinfo.m_TeamID].m_Members.Count && m_Teams[(byte)memberinfo.m_TeamID].m_Members[internalid] == null)
+					m_Teams[(byte)memberinfo.m_TeamID].m_Members[internalid] = memberinfo;
+				else
+					m_Teams[(byte)memberinfo.m_TeamID].m_Members.Add(memberinfo);
 			}
 		
 			// Remove the empty team if necessary
@@ -829,7 +835,7 @@ namespace SpringClient
 			{
 				// The local leader's own box is left alone. Setting it would fire its handler and
 				// send the change again.
-				if(!(bi.m_InternalID == 0 && bi.m_currUser))
+				if(bi != null && !(bi.m_InternalID == 0 && bi.m_currUser))
 					bi.m_CBAllyTeam.SelectedIndex = toallyteam;
 			}
 			
@@ -892,7 +898,7 @@ namespace SpringClient
 				m_Teams[teamid].m_Members.RemoveAt(info.m_InternalID);
 				foreach(BattleMemberInfo bi in m_Teams[teamid].m_Members)
 				{
-					if(bi.m_InternalID > info.m_InternalID) bi.m_InternalID--;
+					if(bi != null && bi.m_InternalID > info.m_InternalID) bi.m_InternalID--;
 				}
 				if(m_Teams[teamid].m_Members.Count == 0)
 				{

@@ -436,12 +436,14 @@ namespace SpringClient
                     MessageBox.Show("Login failed, unknown error.  Maximum log in attempts exceeded.");
                     break;
                 }
+                Global.connMan.Disconnect();
                 loop = false;
                 break;
             }
           }
           else
           {
+            Global.connMan.Disconnect();
             loop = false;
           }
         }
@@ -510,6 +512,12 @@ namespace SpringClient
       if(Global.connMan != null)
       {
         Global.connMan.Disconnect();
+      }
+      // The keep-alive hands its work to this window, so it ends with it
+      if(timer != null)
+      {
+        timer.Dispose();
+        timer = null;
       }
     }
 
@@ -728,7 +736,7 @@ namespace SpringClient
         {
           if(Global.connMan == null || Global.connMan.Connected == false)
           {
-            this.Disconnected();
+            this.BeginInvoke(new MethodInvoker(this.Disconnected));
             return;
           }
 
@@ -737,11 +745,11 @@ namespace SpringClient
       }
       catch(SocketException)
       {
-        this.Disconnected();
+        this.BeginInvoke(new MethodInvoker(this.Disconnected));
       }
       catch(Exception inner)
       {
-        this.Disconnected();
+        this.BeginInvoke(new MethodInvoker(this.Disconnected));
         MessageBox.Show(inner.ToString());
       }
     }

@@ -40,6 +40,7 @@ namespace SpringClient
 		{
 			s = sock;
 			m_SocketHandler = new SocketHandler(s);
+			m_Chatids = new Queue();
 		}
 
 		public bool Connect(string IP, int port)
@@ -50,7 +51,7 @@ namespace SpringClient
 				ProtocolType.Tcp);	
 			IPEndPoint endpoint = null;
 
-			System.Net.IPHostEntry ent = System.Net.Dns.Resolve(Global.ServerLoc);
+			System.Net.IPHostEntry ent = System.Net.Dns.Resolve(IP);
 			System.Net.IPAddress ip = ent.AddressList[0];
 			endpoint = new IPEndPoint(ip, port);
 			s.Connect(endpoint);
@@ -593,9 +594,10 @@ namespace SpringClient
 
 		public void Disconnect()
 		{
-			if(s!=null && s.Connected== true)
+			if(s!=null)
 			{
-				s.Shutdown(SocketShutdown.Both);
+				if(s.Connected)
+					s.Shutdown(SocketShutdown.Both);
 				s.Close();
 			}
 		}
@@ -802,7 +804,11 @@ namespace SpringClient
 			int left = 0;
 			do
 			{
-				left += s.Receive(dest, left+offset, amount-left, SocketFlags.None);
+				int read = s.Receive(dest, left+offset, amount-left, SocketFlags.None);
+				// Nothing read means the other side closed the connection
+				if(read == 0)
+					throw new SocketException((int)SocketError.ConnectionReset);
+				left += read;
 			}while(left < amount);
 
 			return true;
@@ -818,7 +824,11 @@ namespace SpringClient
 			int left = 0;
 			do
 			{
-				left += s.Receive(dest, left, dest.Length-left, SocketFlags.None);
+				int read = s.Receive(dest, left, dest.Length-left, SocketFlags.None);
+				// Nothing read means the other side closed the connection
+				if(read == 0)
+					throw new SocketException((int)SocketError.ConnectionReset);
+				left += read;
 			}while(left < dest.Length);
 
 			return true;

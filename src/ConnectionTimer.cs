@@ -28,37 +28,37 @@ namespace SpringClient
 			{
 				lock(m_CM)
 				{
-
+					// A callback that was queued before the timer stopped has nothing to do
+					if(m_Timer == null)
+						return;
 					m_CM.Send((byte)BATTLEPACK.PACK_KEEPALIVE);
 					if(m_CM.Connected == false)
 					{
-						m_Server.UserDisconnected(m_ID);
-						m_Timer.Dispose();
-						m_Timer = null;
+						Stop();
+						Global.PrimaryForm.BeginInvoke(new System.Windows.Forms.MethodInvoker(delegate { m_Server.UserDisconnected(m_ID); }));
 					}
 				}
 			}
 			catch(System.Net.Sockets.SocketException)
 			{
-				m_Server.UserDisconnected(m_ID);
-				m_Timer.Dispose();
-				m_Timer = null;
+				Stop();
+				Global.PrimaryForm.BeginInvoke(new System.Windows.Forms.MethodInvoker(delegate { m_Server.UserDisconnected(m_ID); }));
 			}
 			catch(System.Exception e)
 			{
-				m_Server.UserDisconnected(m_ID);
-				m_Timer.Dispose();
-				m_Timer = null;
+				Stop();
+				Global.PrimaryForm.BeginInvoke(new System.Windows.Forms.MethodInvoker(delegate { m_Server.UserDisconnected(m_ID); }));
 				System.Windows.Forms.MessageBox.Show(e.ToString());
 			}
 		}
 
 		public void Stop()
 		{
-			if(m_Timer != null)
+			// Taken at once, so a callback and a stop together dispose the timer once
+			System.Threading.Timer timer = Interlocked.Exchange(ref m_Timer, null);
+			if(timer != null)
 			{
-				m_Timer.Dispose();
-				m_Timer = null;
+				timer.Dispose();
 			}
 		}
 	}

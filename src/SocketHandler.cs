@@ -119,7 +119,8 @@ namespace SpringClient
 		/// <summary>
 		/// A receive may return fewer bytes than asked, so it is reissued for the remainder until
 		/// the whole buffer is filled. Only then is the caller's delegate invoked. A receive of
-		/// nothing means the other side closed the connection, and ends the read.
+		/// nothing means the other side closed the connection: the read ends and the socket is
+		/// closed, so its owner finds it no longer Connected.
 		/// </summary>
 		private void ReadCallback(IAsyncResult iar)
 		{			
@@ -129,7 +130,10 @@ namespace SpringClient
 				// EndReceive returns 0 when the peer closes: the read ends there, with no callback.
 				int read = state.s.EndReceive(iar);
 				if (read == 0 && state.toRead > 0)
+				{
+					state.s.Close();
 					return;
+				}
 
 				state.offset += read;
 				state.toRead -= read;			
@@ -163,7 +167,10 @@ namespace SpringClient
 				StateReadObject state = (StateReadObject)iar.AsyncState;
 				int read = state.s.EndReceive(iar);
 				if (read == 0 && state.toRead > 0)
+				{
+					state.s.Close();
 					return;
+				}
 
 				state.offset += read;
 				state.toRead -= read;			

@@ -57,8 +57,10 @@ public class BattleRoomTests
 		using (Peer lobby = new Peer())
 		{
 			BattleRoom room = Host(ui, lobby, out int port);
+			using (Peer early = new Peer(port))
 			using (Peer bob = new Peer(port))
 			{
+				// bob connected after early, but logs in first: the answer comes to bob
 				Assert.Equal(new byte[] { (byte)'!', 1, 0 }, Join(bob, "bob", "secret"));
 				Assert.Equal(new byte[] { 41, 2 }, lobby.Read(2));
 				Assert.Equal(BattleStateManager.TeamColor.RED, Member(room, 1).m_TeamID);
@@ -147,6 +149,15 @@ public class BattleRoomTests
 				bob.Send(5);
 				Assert.Equal(new byte[] { 41, 1, 41, 1 }, lobby.Read(4));
 				Assert.Single(room.m_BattleStateManager.OrderedMembers);
+				Assert.True(UI.Pump(() => bob.Socket.Poll(0, SelectMode.SelectRead) && bob.Socket.Receive(new byte[64]) == 0), "the host closes a leaver's connection");
+				using (Peer carol = new Peer(port))
+				{
+					// bob left before his sync list: the host waits for carol's alone
+					Join(carol, "carol", "secret");
+					lobby.Read(2);
+					SendSyncList(carol, "ARMCOM,CORSOLAR");
+					Assert.True(UI.Pump(() => Member(room, 0).m_Synced));
+				}
 				room.Close();
 				Assert.Equal(Wire.Join(17, 27, Wire.Net(7, 4)), lobby.Read(6));
 			}
@@ -172,9 +183,10 @@ public class JoinerRoomTests
 			{
 				host.Accept();
 				host.Take(65);
-				byte[] teams = Enumerable.Range(0, 7).SelectMany(t => t < 2 ? new byte[] { (byte)t, 0, 0 } : new byte[] { 255, 0, 0 }).ToArray();
-				host.Socket.Send(Wire.Join('!', 1, 0, (byte)BATTLEPACK.PACK_LIST, 1, 7, new byte[7], 7, teams, 2, Member(0, "alice", 0, 1), Member(1, "bob", 1, 0),
-					(byte)BATTLEPACK.PACK_MAP, Wire.Str("Comet", 32)));
+				// ally team 0 holds team 1, then team 0; ally team 1 holds team 2; carol comes after bob
+				byte[] teams = Wire.Join(0, 1, 0, 0, 0, 0, 1, 0, 0, Enumerable.Repeat(new byte[] { 255, 0, 0 }, 4).SelectMany(b => b).ToArray());
+				host.Socket.Send(Wire.Join('!', 1, 0, (byte)BATTLEPACK.PACK_LIST, 0, 7, new byte[7], 7, teams, 3, Member(0, "alice", 0, 1), Member(1, "bob", 1, 0),
+					Member(2, "carol", 2, 0), (byte)BATTLEPACK.PACK_MAP, Wire.Str("Comet", 32)));
 			});
 			accept.Start();
 			BattleListTests.Join(form, host.Port);
@@ -193,9 +205,13 @@ public class JoinerRoomTests
 			Assert.Equal(new[] { "CORMEX" }, ((ListBox)UI.Get(room, "listDisabledUnits")).Items.Cast<string>());
 			Assert.Equal("Comet", room.SMapName);
 			Assert.Equal(2500, room.m_BattleStateManager.metal);
+			BattleStateManager.TeamInfo[] teamInfo = room.m_BattleStateManager.Teams;
+			Assert.Equal(new[] { teamInfo[1], teamInfo[0] }, room.m_BattleStateManager.AllyTeams[0].m_Members.Cast<BattleStateManager.TeamInfo>());
 			Assert.Equal(BattleStateManager.SIDE.CORE, room.m_BattleStateManager.Teams[0].m_Side);
 			BattleStateManager.BattleMemberInfo bob = (BattleStateManager.BattleMemberInfo)room.m_BattleStateManager.Members[1];
 			Assert.True(bob.m_currUser);
+			Assert.True(bob.m_Synced);
+			Assert.False(((BattleStateManager.BattleMemberInfo)room.m_BattleStateManager.Members[2]).m_Synced);
 			Assert.Equal(1, room.GetID());
 
 			bob.m_CBTeam.SelectedIndex = 4;
@@ -273,6 +289,28 @@ public class BattleStateTests
 			bsm.RemoveMember(1);
 			Assert.Single(bsm.AllyTeams[0].m_Members);
 			Assert.True(start.Enabled);
+		}
+	}
+
+	[Fact]
+	public void PlaceholdersAndANewLeaderKeepTheListsInStep()
+	{
+		using (UI ui = new UI())
+		{
+			BattleStateManager bsm = new BattleStateManager(new ListViewEx(), null, new MenuItem());
+			bsm.AddMember(false, 1, false, BattleStateManager.TeamColor.RED, 2, "bob", "", 0);
+			bsm.AddMember(false, 2, false, BattleStateManager.TeamColor.RED, 0, "carol", "", 0);
+			Assert.Same(bsm.Members[2], bsm.Teams[1].m_Members[0]);
+			bsm.TeamChangeAllyTeam(1, 2);
+			Assert.Equal(new[] { bsm.Teams[1] }, bsm.AllyTeams[2].m_Members.Cast<BattleStateManager.TeamInfo>());
+			Assert.Empty(bsm.AllyTeams[1].m_Members);
+
+			bsm.AddMember(false, 3, false, BattleStateManager.TeamColor.GREEN, -1, "dave", "", 0);
+			bsm.AddMember(false, 4, false, BattleStateManager.TeamColor.GREEN, -1, "erin", "", 0);
+			bsm.SetTeamLeader(4);
+			bsm.RemoveMember(3);
+			Assert.Equal(new[] { bsm.Members[4] }, bsm.Teams[2].m_Members.Cast<object>());
+			Assert.Equal(0, ((BattleStateManager.BattleMemberInfo)bsm.Members[4]).m_InternalID);
 		}
 	}
 }

@@ -97,10 +97,10 @@ class UI : IDisposable
 
 	public void Dispose()
 	{
-		m_Timer.Stop();
 		if (Global.battleRoom != null) Global.battleRoom.Close();
 		foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
 		if (Global.connMan != null) Global.connMan.Disconnect();
+		m_Timer.Stop();
 		Environment.CurrentDirectory = Path.GetTempPath();
 	}
 }
@@ -123,6 +123,7 @@ class Peer : IDisposable
 	{
 		Socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 		Socket.Connect(IPAddress.Loopback, port);
+		Socket.ReceiveTimeout = 8000;
 	}
 
 	public void Accept()

@@ -97,11 +97,17 @@ public class LobbyTests
 		{
 			ClientMain form = lobby.LogIn(ui);
 			lobby.Socket.Close();
+			// the keep-alive runs on a pool thread; the window changes on its own
+			Control.CheckForIllegalCrossThreadCalls = true;
+			Exception failure = null;
 			UI.Pump(() =>
 			{
-				UI.Call(form, "timerCallback", new object[] { null });
-				return form.Text.EndsWith("Not Connected");
+				System.Threading.ThreadPool.QueueUserWorkItem(state => { try { UI.Call(form, "timerCallback", new object[] { null }); } catch (Exception e) { failure = e; } });
+				UI.Wait(100);
+				return failure != null || form.Text.EndsWith("Not Connected");
 			});
+			Control.CheckForIllegalCrossThreadCalls = false;
+			Assert.Null(failure);
 			Assert.Equal("Spring Lobby - Not Connected", form.Text);
 		}
 	}
